@@ -136,15 +136,8 @@ namespace Sellerix.Redis.Rating
                 return ratingScore.Value;
             }
 
-            // SortedSetAdd reports true only when the member was newly added. When an existing
-            // member's score is overwritten it reports false, and the previously read score is
-            // returned.
-            if (redisDb.SortedSetAdd(sortedSetKey, userId, score))
-            {
-                return score;
-            }
-
-            return ratingScore.GetValueOrDefault();
+            redisDb.SortedSetAdd(sortedSetKey, userId, score);
+            return score;
         }
 
         public static async Task<double> SetMaxRatingAsync(this IDatabase redisDb, string sortedSetKey, string userId, double score)
@@ -155,12 +148,8 @@ namespace Sellerix.Redis.Rating
                 return ratingScore.Value;
             }
 
-            if (await redisDb.SortedSetAddAsync(sortedSetKey, userId, score))
-            {
-                return score;
-            }
-
-            return ratingScore.GetValueOrDefault();
+            await redisDb.SortedSetAddAsync(sortedSetKey, userId, score);
+            return score;
         }
         #endregion
 
@@ -178,14 +167,8 @@ namespace Sellerix.Redis.Rating
                 return ratingScore.Value;
             }
 
-            // True only for a new member. For an existing member, the score read before the write
-            // is returned.
-            if (redisDb.SortedSetAdd(sortedSetKey, userId, score))
-            {
-                return score;
-            }
-
-            return ratingScore.GetValueOrDefault();
+            redisDb.SortedSetAdd(sortedSetKey, userId, score);
+            return score;
         }
 
         public static async Task<double> SetMinRatingAsync(this IDatabase redisDb, string sortedSetKey, string userId, double score)
@@ -196,12 +179,8 @@ namespace Sellerix.Redis.Rating
                 return ratingScore.Value;
             }
 
-            if (await redisDb.SortedSetAddAsync(sortedSetKey, userId, score))
-            {
-                return score;
-            }
-
-            return ratingScore.GetValueOrDefault();
+            await redisDb.SortedSetAddAsync(sortedSetKey, userId, score);
+            return score;
         }
 
         #endregion

@@ -110,6 +110,34 @@ namespace Sellerix.Redis.Rating.Tests
             Assert.Equal(20, Db.SortedSetScore(key, "7"));
         }
 
+        [Fact]
+        public async Task SetMaxRatingKeepsHigherAndReturnsScoreInEffect()
+        {
+            var key = RawKey("raw-max");
+
+            Assert.Equal(10, Db.SetMaxRating(key, "7", 10));
+            Assert.Equal(10, Db.SetMaxRating(key, "7", 4));
+            Assert.Equal(10, Db.SetMaxRating(key, "7", double.NaN));
+            Assert.Equal(20, Db.SetMaxRating(key, "7", 20));
+            Assert.Equal(20, Db.SortedSetScore(key, "7"));
+            Assert.Equal(30, await Db.SetMaxRatingAsync(key, "7", 30));
+            Assert.Equal(30, Db.SortedSetScore(key, "7"));
+        }
+
+        [Fact]
+        public async Task SetMinRatingKeepsLowerAndReturnsScoreInEffect()
+        {
+            var key = RawKey("raw-min");
+
+            Assert.Equal(10, Db.SetMinRating(key, "7", 10));
+            Assert.Equal(10, Db.SetMinRating(key, "7", 20));
+            Assert.Equal(10, Db.SetMinRating(key, "7", double.NaN));
+            Assert.Equal(4, Db.SetMinRating(key, "7", 4));
+            Assert.Equal(4, Db.SortedSetScore(key, "7"));
+            Assert.Equal(2, await Db.SetMinRatingAsync(key, "7", 2));
+            Assert.Equal(2, Db.SortedSetScore(key, "7"));
+        }
+
         #endregion
 
         #region Read
