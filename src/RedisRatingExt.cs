@@ -330,12 +330,32 @@ namespace Sellerix.Redis.Rating
 
         #region Dangerous
 
+        /// <summary>
+        /// Deletes every board, that is every key under BaseRating's prefix, on the servers that
+        /// redisDb talks to.
+        /// </summary>
         public static void CleanRatings(this IDatabase redisDb)
         {
+            foreach (var key in redisDb.GetRatingKeys())
+            {
+                redisDb.KeyDelete(key);
+            }
         }
 
+        /// <summary>
+        /// Removes one player from every board; the other players stay.
+        /// </summary>
         public static void RemoveFromRatings(this IDatabase redisDb, long userId)
         {
+            foreach (var key in redisDb.GetRatingKeys())
+            {
+                redisDb.SortedSetRemove(key, userId.ToString(CultureInfo.InvariantCulture));
+            }
+        }
+
+        private static IEnumerable<RedisKey> GetRatingKeys(this IDatabase redisDb)
+        {
+            return redisDb.Multiplexer.GetServers().SelectMany(x => x.Keys(redisDb.Database, BaseRating.RatingKey + "*"));
         }
         #endregion
     }

@@ -8,7 +8,7 @@ namespace Sellerix.Redis.Rating.Models
     /// </summary>
     public abstract class BaseRating
     {
-        private const string RatingKey = "urn:Rating";
+        internal const string RatingKey = "urn:Rating";
 
         public abstract RatingType Type { get; }
         public abstract string Item { get; }

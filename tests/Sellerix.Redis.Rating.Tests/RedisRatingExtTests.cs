@@ -227,6 +227,36 @@ namespace Sellerix.Redis.Rating.Tests
             Assert.Equal(new Dictionary<string, double> { ["2"] = 25 }, Db.GetRating(target));
         }
 
+        [Fact]
+        public void CleanRatingsDeletesEveryBoardAndNoOtherKey()
+        {
+            var board = Board("clean-all", (1, 10));
+            var week = new WeekRating(51);
+            Db.AddOrUpdateRating(week, 1L, 10);
+            Db.StringSet("test:not-a-rating", "kept");
+
+            Db.CleanRatings();
+
+            Assert.Equal(0, Db.GetRatingCount(board));
+            Assert.Equal(0, Db.GetRatingCount(week));
+            Assert.Equal("kept", Db.StringGetDelete("test:not-a-rating"));
+        }
+
+        [Fact]
+        public void RemoveFromRatingsRemovesPlayerFromEveryBoard()
+        {
+            var board = Board("remove", (7, 10), (8, 20));
+            var week = new WeekRating(52);
+            Db.CleanRating(week);
+            Db.AddOrUpdateRating(week, 7L, 30);
+            Db.AddOrUpdateRating(week, 8L, 40);
+
+            Db.RemoveFromRatings(7);
+
+            Assert.Equal(new Dictionary<string, double> { ["8"] = 20 }, Db.GetRating(board));
+            Assert.Equal(new Dictionary<string, double> { ["8"] = 40 }, Db.GetRating(week));
+        }
+
         #endregion
     }
 }
