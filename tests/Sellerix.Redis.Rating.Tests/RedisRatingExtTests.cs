@@ -34,13 +34,6 @@ namespace Sellerix.Redis.Rating.Tests
             return board;
         }
 
-        private static string RawKey(string name)
-        {
-            var key = new TestRating(RatingType.Replace, name).Key;
-            Db.KeyDelete(key);
-            return key;
-        }
-
         #region Key
 
         [Fact]
@@ -102,7 +95,7 @@ namespace Sellerix.Redis.Rating.Tests
         [Fact]
         public async Task IncreaseRatingSeedsThenAdds()
         {
-            var key = RawKey("raw-increase");
+            var key = Board("raw-increase").Key;
 
             Assert.Equal(15, Db.IncreaseRating(key, "7", 5, 10));
             Assert.Equal(20, Db.IncreaseRating(key, "7", 5, 10));
@@ -113,7 +106,7 @@ namespace Sellerix.Redis.Rating.Tests
         [Fact]
         public async Task SetMaxRatingKeepsHigherAndReturnsScoreInEffect()
         {
-            var key = RawKey("raw-max");
+            var key = Board("raw-max").Key;
 
             Assert.Equal(10, Db.SetMaxRating(key, "7", 10));
             Assert.Equal(10, Db.SetMaxRating(key, "7", 4));
@@ -127,7 +120,7 @@ namespace Sellerix.Redis.Rating.Tests
         [Fact]
         public async Task SetMinRatingKeepsLowerAndReturnsScoreInEffect()
         {
-            var key = RawKey("raw-min");
+            var key = Board("raw-min").Key;
 
             Assert.Equal(10, Db.SetMinRating(key, "7", 10));
             Assert.Equal(10, Db.SetMinRating(key, "7", 20));
