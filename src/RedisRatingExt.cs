@@ -101,7 +101,7 @@ namespace Sellerix.Redis.Rating
             var val = redisDb.SortedSetScore(sortedSetKey, userId.ToString(CultureInfo.InvariantCulture));
             if (!val.HasValue)
             {
-                redisDb.SortedSetAdd(sortedSetKey, userId.ToString(CultureInfo.InvariantCulture), defaultValue);
+                redisDb.SortedSetAdd(sortedSetKey, userId.ToString(CultureInfo.InvariantCulture), defaultValue, When.NotExists);
             }
 
             // Returns the score after the increment.
@@ -113,7 +113,7 @@ namespace Sellerix.Redis.Rating
             var val = await redisDb.SortedSetScoreAsync(sortedSetKey, userId.ToString(CultureInfo.InvariantCulture));
             if (!val.HasValue)
             {
-                await redisDb.SortedSetAddAsync(sortedSetKey, userId.ToString(CultureInfo.InvariantCulture), defaultValue);
+                await redisDb.SortedSetAddAsync(sortedSetKey, userId.ToString(CultureInfo.InvariantCulture), defaultValue, When.NotExists);
             }
 
             return await redisDb.SortedSetIncrementAsync(sortedSetKey, userId.ToString(CultureInfo.InvariantCulture), incrementBy);
@@ -305,9 +305,9 @@ namespace Sellerix.Redis.Rating
             redisDb.KeyDelete(baseRating.Key);
         }
 
-        public static void CleanRatingAsync(this IDatabase redisDb, BaseRating baseRating)
+        public static Task CleanRatingAsync(this IDatabase redisDb, BaseRating baseRating)
         {
-            redisDb.KeyDeleteAsync(baseRating.Key);
+            return redisDb.KeyDeleteAsync(baseRating.Key);
         }
         #endregion
 

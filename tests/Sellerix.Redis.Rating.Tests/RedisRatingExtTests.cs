@@ -194,14 +194,14 @@ namespace Sellerix.Redis.Rating.Tests
         #region Clean and combine
 
         [Fact]
-        public void CleanRatingDeletesOnlyThatBoard()
+        public async Task CleanRatingDeletesOnlyThatBoard()
         {
             var first = Board("clean-first", (1, 10));
             var second = Board("clean-second", (1, 10));
             var other = Board("clean-other", (1, 10));
 
             Db.CleanRating(first);
-            Db.CleanRatingAsync(second);
+            await Db.CleanRatingAsync(second);
 
             Assert.Equal(0, Db.GetRatingCount(first));
             Assert.Equal(0, Db.GetRatingCount(second));
