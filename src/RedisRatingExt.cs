@@ -27,8 +27,7 @@ namespace Sellerix.Redis.Rating
 
         public static void AddOrUpdateRating<T>(this IDatabase redisDb, BaseRating baseRating, T userId, double value, double? defaultValue = null) where T : struct, IConvertible
         {
-            var uId = userId.ToString(CultureInfo.InvariantCulture);
-            redisDb.AddOrUpdateRating(baseRating, uId, value, defaultValue);
+            redisDb.AddOrUpdateRating(baseRating, userId.ToString(CultureInfo.InvariantCulture), value, defaultValue);
         }
 
         public static Task AddOrUpdateRatingAsync<T>(this IDatabase redisDb, BaseRating baseRating, T userId, double value, double defaultValue = 0.0) where T : struct, IConvertible
